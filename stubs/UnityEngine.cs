@@ -22,7 +22,7 @@ namespace UnityEngine
             Live.Add(this);
         }
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
@@ -142,6 +142,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
