@@ -207,7 +207,7 @@ namespace UnityEngine
 
         public static void Tick(float deltaTime)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (string message in new[] { "Update", "LateUpdate" })
                 foreach (MonoBehaviour behaviour in Object.Live.OfType<MonoBehaviour>().ToArray())
@@ -245,7 +245,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
     }
 
@@ -343,24 +342,19 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
 
+    /// <summary>There is no GPU: a texture keeps no pixels.</summary>
     public sealed class Texture2D : Object
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color32[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
 
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
+        public void SetPixels32(Color32[] colors)
+        {
+        }
 
-        /// <summary>There is no GPU to upload to.</summary>
         public void Apply()
         {
         }
@@ -372,9 +366,7 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public sealed class Canvas : Behaviour
