@@ -3,7 +3,7 @@
  * that can damage nearby enemies. Awake binds the settings, caches the menu key and the selected
  * element, starts a file watcher and installs the Harmony patches. The watcher only raises a flag,
  * and Update turns that flag into a delayed reload on the main thread. When the patched Spawn
- * runs, the prefix (Replace mode) or the postfix (other modes) calls SpawnLightning, which
+ * runs, the prefix (Replace mode) or the postfix (other modes) calls SpawnStrike, which
  * broadcasts the visual and then applies damage on this client only. Two more patches stop cursor
  * capture and mouse look while the element menu is visible.
  */
@@ -239,7 +239,7 @@ namespace MTClasses
 
         // ---------------------------------------------------------------- spawn & damage
 
-        internal static void SpawnLightning(Player player)
+        internal static void SpawnStrike(Player player)
         {
             // Checks run in order: a missing player, the plugin being disabled, and then a call
             // from the Mk-I jump patch while AffectMk1Jump is off.
@@ -261,7 +261,7 @@ namespace MTClasses
             }
             catch (Exception ex)
             {
-                Log.LogError("SpawnLightning failed: " + ex);
+                Log.LogError("SpawnStrike failed: " + ex);
             }
         }
 
@@ -398,7 +398,7 @@ namespace MTClasses
                 if (!MTClassesPlugin.Enabled.Value) return true;
                 if (MTClassesPlugin.Mode.Value.Equals("Replace", StringComparison.OrdinalIgnoreCase))
                 {
-                    MTClassesPlugin.SpawnLightning(player);
+                    MTClassesPlugin.SpawnStrike(player);
                     return false;
                 }
             }
@@ -417,7 +417,7 @@ namespace MTClasses
             {
                 if (!MTClassesPlugin.Enabled.Value) return;
                 if (!MTClassesPlugin.Mode.Value.Equals("Replace", StringComparison.OrdinalIgnoreCase))
-                    MTClassesPlugin.SpawnLightning(player);
+                    MTClassesPlugin.SpawnStrike(player);
             }
             catch { }
         }
