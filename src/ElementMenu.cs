@@ -166,7 +166,7 @@ internal static class ElementIcons
                     || DistanceToSegment(x, y, 0.36f, 0.38f, 0.62f, 0.38f) < 0.035f;
             }
 
-            // Any element without a case here, Wind included, gets a plain disc with no glyph.
+            // Any element without a case here gets a plain disc with no glyph.
             default:
                 return false;
         }
@@ -495,8 +495,8 @@ internal sealed class ElementSelectorUi : MonoBehaviour
         int count = ElementRegistry.All.Length;
         // Angles start at 90° (top) and decrease, i.e. clockwise; with three entries index 0 sits
         // at 90°, 1 at −30° (lower right) and 2 at −150° (lower left).
-        float minDeg = 90f - (index * (360f / count));
-        float angle = minDeg * Mathf.Deg2Rad;
+        float degrees = 90f - (index * (360f / count));
+        float angle = degrees * Mathf.Deg2Rad;
         var dir = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
 
         var go = new GameObject("Element_" + def.Id, typeof(RectTransform));
