@@ -8,6 +8,7 @@
  * entry, then closes the wheel, while IsMenuVisible tells other input code whether it is open.
  */
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -30,7 +31,7 @@ internal static class ElementIcons
     /// Holds one sprite per element for the process lifetime, so each icon texture is generated at
     /// most once unless its sprite gets destroyed.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<Element, Sprite> Cache = new();
+    private static readonly Dictionary<Element, Sprite> Cache = new();
 
     internal static Sprite Get(Element element)
     {
@@ -254,7 +255,7 @@ internal static class ElementRegistry
         new ElementDef(Element.Lightning, "Foudre", "59BFFF", true,
             new[] { "fx_Lightning" }, new[] { "lightningAOE" }, new[] { "fx_chainlightning_hit" }),
         new ElementDef(Element.Wind, "Vent", "7CFF9B", false,
-            System.Array.Empty<string>(), System.Array.Empty<string>(), System.Array.Empty<string>()),
+            Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>()),
         new ElementDef(Element.Fire, "Feu", "FF7A3C", true,
             new[] { "fireball_explosion", "fx_fireball_explosion", "fx_groundfire", "fx_burning" },
             new[] { "fx_groundfire" }, new[] { "fx_sword_fire_hit", "fx_burning" })

@@ -146,7 +146,7 @@ namespace MTClasses
         /// </summary>
         internal static bool IsMenuKeyDown()
         {
-            return UnityEngine.Input.GetKeyDown(MenuKeyCode);
+            return Input.GetKeyDown(MenuKeyCode);
         }
 
         private static void RefreshMenuKeyCode()
